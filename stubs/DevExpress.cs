@@ -1,0 +1,140 @@
+// Stand-in of the third-party grid, printing and bar controls, which no registry here serves. Built on
+// Windows Forms with only the members the plug-in and the example call.
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing;
+using System.Drawing.Printing;
+using System.Linq;
+using System.Windows.Forms;
+
+using DevExpress.XtraGrid;
+using DevExpress.XtraPrinting;
+
+namespace DevExpress.XtraGrid
+{
+    /// <summary>A read-only grid of rows.</summary>
+    public class GridControl : DataGridView
+    {
+        public GridControl()
+        {
+            ReadOnly = true;
+            AllowUserToAddRows = false;
+        }
+    }
+}
+
+namespace DevExpress.XtraPrinting
+{
+    /// <summary>The printing system a link lays its pages out for; it needs no state here.</summary>
+    public class PrintingSystem
+    {
+    }
+}
+
+namespace DevExpress.XtraPrintingLinks
+{
+    /// <summary>Prints a grid's rows, one text line a row, as many pages as they fill.</summary>
+    public class PrintableComponentLink
+    {
+        PrintDocument document;
+
+        public PrintableComponentLink(PrintingSystem printingSystem)
+        {
+        }
+
+        public GridControl Component { get; set; }
+
+        public void CreateDocument()
+        {
+            List<string> lines = new List<string>();
+            lines.Add(string.Join("\t", Component.Columns.Cast<DataGridViewColumn>().Select(c => c.HeaderText)));
+            foreach (DataGridViewRow row in Component.Rows)
+            {
+                lines.Add(string.Join("\t", row.Cells.Cast<DataGridViewCell>().Select(c => c.FormattedValue)));
+            }
+            int next = 0;
+            document = new PrintDocument { DocumentName = Component.Name };
+            document.BeginPrint += (sender, e) => next = 0;
+            document.PrintPage += (sender, e) =>
+            {
+                Font font = Component.Font;
+                float y = e.MarginBounds.Top;
+                while (next < lines.Count && y + font.Height <= e.MarginBounds.Bottom)
+                {
+                    e.Graphics.DrawString(lines[next++], font, Brushes.Black, e.MarginBounds.Left, y);
+                    y += font.Height;
+                }
+                e.HasMorePages = next < lines.Count;
+            };
+        }
+
+        /// <summary>No printer is to be had here: the document opens in a print preview.</summary>
+        public void ShowPreviewDialog(Control owner)
+        {
+            using (PrintPreviewDialog dialog = new PrintPreviewDialog { Document = document })
+            {
+                dialog.ShowDialog(owner);
+            }
+        }
+    }
+}
+
+namespace DevExpress.XtraBars
+{
+    public enum BarButtonStyle
+    {
+        Default,
+        DropDown
+    }
+
+    public enum BarItemPaintStyle
+    {
+        Standard,
+        CaptionGlyph
+    }
+
+    /// <summary>Owns the bar items of a form.</summary>
+    public class BarManager : Component
+    {
+    }
+
+    /// <summary>A menu of bar items, shown under a drop-down button.</summary>
+    public class PopupMenu : ContextMenuStrip
+    {
+        public PopupMenu(BarManager manager)
+        {
+            Manager = manager;
+        }
+
+        public BarManager Manager { get; }
+    }
+
+    /// <summary>A tool bar button; as a drop-down it opens its DropDownControl.</summary>
+    public class BarButtonItem : ToolStripSplitButton
+    {
+        public BarButtonItem(BarManager manager, string caption)
+            : base(caption)
+        {
+            Manager = manager;
+        }
+
+        public BarManager Manager { get; }
+
+        public BarButtonStyle ButtonStyle { get; set; }
+
+        public BarItemPaintStyle PaintStyle
+        {
+            get { return DisplayStyle == ToolStripItemDisplayStyle.ImageAndText ? BarItemPaintStyle.CaptionGlyph : BarItemPaintStyle.Standard; }
+            set { DisplayStyle = value == BarItemPaintStyle.CaptionGlyph ? ToolStripItemDisplayStyle.ImageAndText : ToolStripItemDisplayStyle.Image; }
+        }
+
+        public PopupMenu DropDownControl
+        {
+            get { return DropDown as PopupMenu; }
+            set { DropDown = value; }
+        }
+
+        public bool DropDownEnabled { get; set; }
+    }
+}
