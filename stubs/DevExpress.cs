@@ -4,12 +4,12 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
-using System.Drawing.Printing;
 using System.Linq;
 using System.Windows.Forms;
 
 using DevExpress.XtraGrid;
 using DevExpress.XtraPrinting;
+using Quest.Toad.Gui;
 
 namespace DevExpress.XtraGrid
 {
@@ -37,7 +37,7 @@ namespace DevExpress.XtraPrintingLinks
     /// <summary>Prints a grid's rows, one text line a row, as many pages as they fill.</summary>
     public class PrintableComponentLink
     {
-        PrintDocument document;
+        PreviewDocument document;
 
         public PrintableComponentLink(PrintingSystem printingSystem)
         {
@@ -54,7 +54,7 @@ namespace DevExpress.XtraPrintingLinks
                 lines.Add(string.Join("\t", row.Cells.Cast<DataGridViewCell>().Select(c => c.FormattedValue)));
             }
             int next = 0;
-            document = new PrintDocument { DocumentName = Component.Name };
+            document = new PreviewDocument { DocumentName = Component.Name };
             document.BeginPrint += (sender, e) => next = 0;
             document.PrintPage += (sender, e) =>
             {
@@ -69,13 +69,9 @@ namespace DevExpress.XtraPrintingLinks
             };
         }
 
-        /// <summary>No printer is to be had here: the document opens in a print preview.</summary>
         public void ShowPreviewDialog(Control owner)
         {
-            using (PrintPreviewDialog dialog = new PrintPreviewDialog { Document = document })
-            {
-                dialog.ShowDialog(owner);
-            }
+            document.ShowPreview(owner);
         }
     }
 }

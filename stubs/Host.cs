@@ -310,7 +310,7 @@ namespace Quest.Toad.Gui
 
         public virtual void DoPrint(bool prompt)
         {
-            Preview(GetPrintDocument(), this);
+            ((PreviewDocument)GetPrintDocument()).ShowPreview(this);
         }
 
         public virtual void DoPrintPreview()
@@ -321,7 +321,7 @@ namespace Quest.Toad.Gui
         /// <summary>A document that prints the window as it is seen.</summary>
         public virtual PrintDocument GetPrintDocument()
         {
-            return Snapshot(this);
+            return PreviewDocument.Of(this);
         }
 
         public virtual bool CanClose
@@ -338,10 +338,18 @@ namespace Quest.Toad.Gui
         {
             get { return false; }
         }
+    }
 
-        internal static PrintDocument Snapshot(Control control)
+    /// <summary>
+    /// No printer is to be had here, and Mono's print preview needs one: the pages are drawn on letter-sized
+    /// images (hundredths of an inch, one-inch margins) and shown in a window.
+    /// </summary>
+    class PreviewDocument : PrintDocument
+    {
+        /// <summary>A page that shows the control as it is seen.</summary>
+        public static PreviewDocument Of(Control control)
         {
-            PrintDocument document = new PrintDocument { DocumentName = control.Text };
+            PreviewDocument document = new PreviewDocument { DocumentName = control.Text };
             document.PrintPage += (sender, e) =>
             {
                 using (Bitmap image = new Bitmap(control.Width, control.Height))
@@ -353,10 +361,34 @@ namespace Quest.Toad.Gui
             return document;
         }
 
-        /// <summary>No printer is to be had here, so printing opens a preview.</summary>
-        internal static void Preview(PrintDocument document, Control owner)
+        public List<Image> Pages()
         {
-            using (PrintPreviewDialog dialog = new PrintPreviewDialog { Document = document })
+            List<Image> pages = new List<Image>();
+            OnBeginPrint(new PrintEventArgs());
+            PrintPageEventArgs e;
+            do
+            {
+                Bitmap page = new Bitmap(850, 1100);
+                using (Graphics graphics = Graphics.FromImage(page))
+                {
+                    graphics.Clear(Color.White);
+                    e = new PrintPageEventArgs(graphics, new Rectangle(100, 100, 650, 900), new Rectangle(0, 0, 850, 1100), null);
+                    OnPrintPage(e);
+                }
+                pages.Add(page);
+            }
+            while (e.HasMorePages);
+            return pages;
+        }
+
+        public void ShowPreview(Control owner)
+        {
+            FlowLayoutPanel view = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
+            foreach (Image page in Pages())
+            {
+                view.Controls.Add(new PictureBox { Image = page, Size = page.Size });
+            }
+            using (Form dialog = new Form { Text = "Print preview: " + DocumentName, Size = new Size(900, 700), Controls = { view } })
             {
                 dialog.ShowDialog(owner);
             }

@@ -251,10 +251,9 @@ namespace Quest.LogReader.SqlServer.UI
             }
         }
 
-        /// <summary>No printer is to be had here, so the control opens in a print preview.</summary>
         public void Print()
         {
-            Quest.Toad.Gui.DocumentForm.Preview(Quest.Toad.Gui.DocumentForm.Snapshot(this), this);
+            Quest.Toad.Gui.PreviewDocument.Of(this).ShowPreview(this);
         }
 
         protected override void OnHelpRequested(HelpEventArgs hevent)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -85,17 +84,17 @@ public class LogReaderTests : IDisposable
         return Plugin.Topic;
     }
 
-    /// <summary>Runs print, closing the preview it opens; returns the previewed document.</summary>
-    static PrintDocument Preview(Action print)
+    /// <summary>Runs print, closing the preview window it opens; returns its title and page count.</summary>
+    static string Preview(Action print)
     {
-        PrintDocument shown = null;
+        string shown = null;
         Timer timer = new Timer { Interval = 100, Enabled = true };
         timer.Tick += (s, e) =>
         {
-            foreach (PrintPreviewDialog dialog in Application.OpenForms.OfType<PrintPreviewDialog>().ToList())
+            foreach (Form preview in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
             {
-                shown = dialog.Document;
-                dialog.Close();
+                shown = preview.Text + " " + preview.Controls[0].Controls.Count;
+                preview.Close();
             }
         };
         print();
@@ -223,12 +222,16 @@ public class LogReaderTests : IDisposable
         Plugin.CurrentConnection = null;
         LogReaderForm document = new LogReaderForm();
         Assert.NotNull(document.GetPrintDocument());
-        Assert.NotEqual("LogGrid", Preview(() => document.DoPrint(false)).DocumentName);
+        Assert.Equal("Print preview:  1", Preview(() => document.DoPrint(false)));
 
         Plugin.CurrentConnection = Plugin.Connections[0];
+        for (int i = 0; i < 80; i++)
+        {
+            Record("Sales", "INSERT", null);
+        }
         document = Open();
         Assert.Null(document.GetPrintDocument());
-        Assert.Equal("LogGrid", Preview(document.DoPrintPreview).DocumentName);
+        Assert.Equal("Print preview: LogGrid 2", Preview(document.DoPrintPreview));
     }
 
     [Fact]
