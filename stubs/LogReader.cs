@@ -321,7 +321,7 @@ namespace Quest.LogReader.SqlServer.UI
 
 namespace Quest.LogReader.SqlServer.UI.Wizards
 {
-    /// <summary>Writes the script that undoes logged changes, the newest first.</summary>
+    /// <summary>Writes the script that undoes logged changes, the last logged first.</summary>
     public class UndoRedoWizard
     {
         public delegate void ShowGeneratedSqlEventHandler(object sender, ShowGeneratedSqlEventArgs e);
@@ -341,7 +341,7 @@ namespace Quest.LogReader.SqlServer.UI.Wizards
         internal static string UndoScript(ConnectParams connection, IEnumerable<LogRecord> records)
         {
             StringBuilder script = new StringBuilder("USE [" + connection.Database + "]\r\n");
-            foreach (LogRecord r in records.OrderByDescending(r => r.Time))
+            foreach (LogRecord r in records.OrderByDescending(TransactionLog.Records.IndexOf))
             {
                 if (r.Operation == "INSERT")
                 {
