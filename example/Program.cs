@@ -23,7 +23,7 @@ namespace Quest.LogReader.SqlServer.Wrapper.Example
         static readonly MainForm main = new MainForm { Text = "Log Reader example", Size = new Size(900, 600) };
         static readonly ToolStripMenuItem actions = new ToolStripMenuItem("&Actions");
         static readonly ToolStrip bar = new ToolStrip();
-        static readonly List<KeyValuePair<ActionItem, Action<LogReaderForm, ActionItem>>> items = new List<KeyValuePair<ActionItem, Action<LogReaderForm, ActionItem>>>();
+        static readonly List<Action<LogReaderForm>> updates = new List<Action<LogReaderForm>>();
         static IAssemblyExtension icons;
 
         [STAThread]
@@ -35,10 +35,10 @@ namespace Quest.LogReader.SqlServer.Wrapper.Example
             Plugin.AvailableConnections.Add(Saved("sqlserver", "Sales", null));
             Plugin.AvailableConnections.Add(Saved("Oracle", "HR", "scott"));
             Plugin.CurrentConnection = Plugin.OpenConnection(Plugin.AvailableConnections[0]);
-            Log("Sales", "Orders", "INSERT", 1, null, "10 chairs");
-            Log("Sales", "Orders", "UPDATE", 1, "10 chairs", "12 chairs");
-            Log("Sales", "Customers", "DELETE", 7, "O'Brien", null);
-            Log("Stock", "Items", "INSERT", 3, null, "chair");
+            Log("Sales", "Orders", "INSERT", 1, null);
+            Log("Sales", "Orders", "UPDATE", 1, "10 chairs");
+            Log("Sales", "Customers", "DELETE", 7, "O'Brien");
+            Log("Stock", "Items", "INSERT", 3, null);
 
             icons = new LogReaderImages();
             bar.ImageList = icons.GetImageList();
@@ -61,21 +61,7 @@ namespace Quest.LogReader.SqlServer.Wrapper.Example
             Add("Print", null, d => d.DoPrint(false), (d, i) => i.Enabled = d.CanPrint);
             Add("Print preview", null, d => d.DoPrintPreview(), (d, i) => i.Enabled = d.CanPrint);
 
-            Application.Idle += (s, e) =>
-            {
-                LogReaderForm document = main.ActiveDocument as LogReaderForm;
-                foreach (KeyValuePair<ActionItem, Action<LogReaderForm, ActionItem>> item in items)
-                {
-                    if (document == null || item.Value == null)
-                    {
-                        item.Key.Enabled = document != null;
-                    }
-                    else
-                    {
-                        item.Value(document, item.Key);
-                    }
-                }
-            };
+            Application.Idle += (s, e) => updates.ForEach(update => update(main.ActiveDocument as LogReaderForm));
             MenuStrip menu = new MenuStrip { Items = { file, actions } };
             main.Controls.Add(bar);
             main.Controls.Add(menu);
@@ -95,9 +81,9 @@ namespace Quest.LogReader.SqlServer.Wrapper.Example
             return mediator;
         }
 
-        static void Log(string database, string table, string operation, int id, string before, string after)
+        static void Log(string database, string table, string operation, int id, string before)
         {
-            TransactionLog.Records.Add(new LogRecord { Time = DateTime.Now, Database = database, Table = table, Operation = operation, Id = id, Before = before, After = after });
+            TransactionLog.Records.Add(new LogRecord { Database = database, Table = table, Operation = operation, Id = id, Before = before });
         }
 
         /// <summary>A menu item and, with an icon, a tool bar button; each has its ActionItem for the idle update.</summary>
@@ -111,7 +97,7 @@ namespace Quest.LogReader.SqlServer.Wrapper.Example
                     run(document);
                 }
             };
-            items.Add(new KeyValuePair<ActionItem, Action<LogReaderForm, ActionItem>>(new ActionItem(actions.DropDownItems.Add(caption, null, click)), idle));
+            Update(new ActionItem(actions.DropDownItems.Add(caption, null, click)), idle);
             if (icon != null)
             {
                 ToolStripItem button = dropDown ?? (ToolStripItem)new ToolStripButton();
@@ -126,8 +112,24 @@ namespace Quest.LogReader.SqlServer.Wrapper.Example
                     button.Click += click;
                 }
                 bar.Items.Add(button);
-                items.Add(new KeyValuePair<ActionItem, Action<LogReaderForm, ActionItem>>(new ActionItem(button), idle));
+                Update(new ActionItem(button), idle);
             }
+        }
+
+        /// <summary>On idle, the item is disabled without a Log Reader document, else set by its idle method.</summary>
+        static void Update(ActionItem item, Action<LogReaderForm, ActionItem> idle)
+        {
+            updates.Add(document =>
+            {
+                if (document == null || idle == null)
+                {
+                    item.Enabled = document != null;
+                }
+                else
+                {
+                    idle(document, item);
+                }
+            });
         }
 
         static void ShowOptions()

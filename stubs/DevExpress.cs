@@ -13,7 +13,6 @@ using Quest.Toad.Gui;
 
 namespace DevExpress.XtraGrid
 {
-    /// <summary>A read-only grid of rows.</summary>
     public class GridControl : DataGridView
     {
         public GridControl()
@@ -26,7 +25,6 @@ namespace DevExpress.XtraGrid
 
 namespace DevExpress.XtraPrinting
 {
-    /// <summary>The printing system a link lays its pages out for; it needs no state here.</summary>
     public class PrintingSystem
     {
     }
@@ -90,23 +88,17 @@ namespace DevExpress.XtraBars
         CaptionGlyph
     }
 
-    /// <summary>Owns the bar items of a form.</summary>
     public class BarManager : Component
     {
     }
 
-    /// <summary>A menu of bar items, shown under a drop-down button.</summary>
     public class PopupMenu : ContextMenuStrip
     {
         public PopupMenu(BarManager manager)
         {
-            Manager = manager;
         }
-
-        public BarManager Manager { get; }
     }
 
-    /// <summary>A tool bar button; as a drop-down it opens its DropDownControl.</summary>
     public class BarButtonItem : ToolStripSplitButton
     {
         public BarButtonItem(BarManager manager, string caption)

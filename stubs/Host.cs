@@ -62,7 +62,6 @@ namespace Quest.Toad.Plugin
         }
     }
 
-    /// <summary>The host's main window: the documents are its MDI children.</summary>
     public class MainForm : Form
     {
         public readonly ToolStripStatusLabel Status = new ToolStripStatusLabel();
@@ -102,11 +101,6 @@ namespace Quest.Toad.Plugin
         }
 
         public IConnection Connection { get; }
-
-        public override bool CanHandle(IConnection connection)
-        {
-            return connection == Connection;
-        }
 
         public string Script
         {
@@ -193,7 +187,6 @@ namespace Quest.Toad.Gui
         OneChecked
     }
 
-    /// <summary>The state of one host action, shown on the menu or bar item that is its Implementation.</summary>
     public class ActionItem
     {
         ActionItemTypeEnum itemType;
@@ -269,7 +262,6 @@ namespace Quest.Toad.Gui
         }
     }
 
-    /// <summary>A document window of the host.</summary>
     public class DocumentForm : Form
     {
         protected HelpTopicProvider helpTopicProvider = new HelpTopicProvider();
@@ -318,7 +310,6 @@ namespace Quest.Toad.Gui
             DoPrint(true);
         }
 
-        /// <summary>A document that prints the window as it is seen.</summary>
         public virtual PrintDocument GetPrintDocument()
         {
             return PreviewDocument.Of(this);
@@ -340,13 +331,9 @@ namespace Quest.Toad.Gui
         }
     }
 
-    /// <summary>
-    /// No printer is to be had here, and Mono's print preview needs one: the pages are drawn on letter-sized
-    /// images (hundredths of an inch, one-inch margins) and shown in a window.
-    /// </summary>
+    /// <summary>Mono's print preview needs a printer, not had here: pages are drawn on letter-sized images.</summary>
     class PreviewDocument : PrintDocument
     {
-        /// <summary>A page that shows the control as it is seen.</summary>
         public static PreviewDocument Of(Control control)
         {
             PreviewDocument document = new PreviewDocument { DocumentName = control.Text };
@@ -398,7 +385,6 @@ namespace Quest.Toad.Gui
 
 namespace Quest.Toad.Trl
 {
-    /// <summary>A resource locator such as "sqlserver://host/database".</summary>
     public interface ITrl
     {
         TrlParser Parser { get; }
@@ -408,7 +394,8 @@ namespace Quest.Toad.Trl
     {
         public Trl(string locator)
         {
-            Parser = new TrlParser(locator);
+            string[] parts = locator.Substring(locator.IndexOf("://") + 3).Split('/');
+            Parser = new TrlParser { Schema = parts.Length > 1 && parts[1] != string.Empty ? parts[1] : null };
         }
 
         public TrlParser Parser { get; }
@@ -416,14 +403,8 @@ namespace Quest.Toad.Trl
 
     public class TrlParser
     {
-        public TrlParser(string locator)
-        {
-            string[] parts = locator.Substring(locator.IndexOf("://") + 3).Split('/');
-            Schema = parts.Length > 1 && parts[1] != string.Empty ? parts[1] : null;
-        }
-
         /// <summary>The database named by the locator, or null.</summary>
-        public string Schema { get; }
+        public string Schema { get; set; }
     }
 }
 

@@ -1,6 +1,5 @@
-// Stand-in of the log-reader control that reads a SQL Server transaction log. Neither that control nor
-// SQL Server is to be had here: the log is a small in-memory list (TransactionLog) that the caller fills,
-// and the control shows, filters, groups, exports and scripts its rows with only the members called.
+// Stand-in of the log-reader control. Neither it nor SQL Server is to be had here: the log is an
+// in-memory list (TransactionLog) that the caller fills; only the members called are held.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -43,16 +42,14 @@ namespace Quest.LogReader.SqlServer.PL
         }
     }
 
-    /// <summary>One logged change of a row (Id) of a table: INSERT, UPDATE or DELETE.</summary>
+    /// <summary>One logged change of a row (Id) of a table (INSERT, UPDATE or DELETE) and the row's data Before it.</summary>
     public class LogRecord
     {
-        public DateTime Time { get; set; }
         public string Database { get; set; }
         public string Table { get; set; }
         public string Operation { get; set; }
         public int Id { get; set; }
         public string Before { get; set; }
-        public string After { get; set; }
     }
 
     /// <summary>The transaction logs of the databases, in the order the changes were made.</summary>
@@ -78,14 +75,8 @@ namespace Quest.LogReader.SqlServer.UI
 
     public class ShowModeInfo
     {
-        public ShowModeInfo(string modeName, string helpPage)
-        {
-            ModeName = modeName;
-            HelpPage = helpPage;
-        }
-
-        public string ModeName { get; }
-        public string HelpPage { get; }
+        public string ModeName { get; set; }
+        public string HelpPage { get; set; }
     }
 
     public static class Settings
@@ -94,16 +85,10 @@ namespace Quest.LogReader.SqlServer.UI
 
         public class HelpRequestEventArgs : EventArgs
         {
-            public HelpRequestEventArgs(string helpPage)
-            {
-                HelpPage = helpPage;
-            }
-
-            public string HelpPage { get; }
+            public string HelpPage { get; set; }
             public bool Handled { get; set; }
         }
 
-        /// <summary>Run inside a host, help is asked of the host through HelpRequested.</summary>
         public static bool IsPlugin { get; set; }
 
         public static event HelpRequestEventHandler HelpRequested;
@@ -112,7 +97,7 @@ namespace Quest.LogReader.SqlServer.UI
 
         internal static bool RequestHelp(object sender, string helpPage)
         {
-            HelpRequestEventArgs e = new HelpRequestEventArgs(helpPage);
+            HelpRequestEventArgs e = new HelpRequestEventArgs { HelpPage = helpPage };
             if (IsPlugin && HelpRequested != null)
             {
                 HelpRequested(sender, e);
@@ -173,7 +158,6 @@ namespace Quest.LogReader.SqlServer.UI
             get { return grid != null; }
         }
 
-        /// <summary>Groups the rows by table.</summary>
         public bool ShowGrouping
         {
             get { return showGrouping; }
@@ -272,7 +256,7 @@ namespace Quest.LogReader.SqlServer.UI
                 grid.BringToFront();
             }
             ShowRows();
-            ShowMode = new ShowModeInfo(mode, helpPage);
+            ShowMode = new ShowModeInfo { ModeName = mode, HelpPage = helpPage };
             ModeChanged?.Invoke(this, EventArgs.Empty);
             ActionsChanged?.Invoke(this, EventArgs.Empty);
         }
@@ -308,7 +292,7 @@ namespace Quest.LogReader.SqlServer.UI
         {
             string separator = target == "csv" ? "," : "\t";
             File.WriteAllLines(Path.Combine(Path.GetTempPath(), "LogReader." + target),
-                shown.Select(r => string.Join(separator, r.Time, r.Table, r.Operation, r.Id, r.Before, r.After)));
+                shown.Select(r => string.Join(separator, r.Table, r.Operation, r.Id, r.Before)));
         }
 
         void Generate(IEnumerable<LogRecord> records)
@@ -368,7 +352,6 @@ namespace Quest.LogReader.SqlServer.UI.Wizards
 
 namespace Quest.LogReader.SqlServer.UI.Dialogs.OptionsControls
 {
-    /// <summary>The general options; SaveOptions keeps them for every control made after.</summary>
     public class OptionsGeneralControl : UserControl
     {
         internal static bool NewestFirst;
