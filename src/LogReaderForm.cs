@@ -550,7 +550,7 @@ namespace Quest.LogReader.SqlServer.Wrapper
             if (!e.Connection.NTAuth)
             {
                 connect.UserName = e.Connection.Login;
-                connect.Password = e.Connection.Password;
+                connect.Password = Plugin.Encrypt(e.Connection.Password);
             }
 
 

@@ -262,6 +262,11 @@ public class LogReaderTests : IDisposable
         IConnection opened = scriptConnection(stock);
         Assert.Equal(new[] { "db1", "Stock" }, new[] { opened.ConnectOptions.HostName, opened.ConnectOptions.Database });
         Assert.Contains(opened, Plugin.Connections);
+        Plugin.CurrentConnection = Plugin.OpenConnection(Mediator("SqlServer", "Stock", "sa"));
+        Open("Stock");
+        Plugin.CurrentConnection = null;
+        Plugin.Connections.Clear();
+        Assert.Equal("pw", Plugin.Decrypt(scriptConnection(stock).ConnectOptions.Password));
     }
 
     [Fact]
