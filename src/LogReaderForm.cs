@@ -413,7 +413,7 @@ namespace Quest.LogReader.SqlServer.Wrapper
 
                 //DropDownControl neccessary for makeing active popups work.  Can have
                 //more than one, but we will use only one with no modifications.
-                PopupMenu popup = new PopupMenu(button.Manager);
+                PopupMenu popup = button.DropDownControl ?? new PopupMenu(button.Manager);
                 button.DropDownControl = popup;
 
                 button.DropDownEnabled = true;
@@ -486,6 +486,8 @@ namespace Quest.LogReader.SqlServer.Wrapper
                 link.Component                = grid;
                 link.CreateDocument();
                 link.ShowPreviewDialog(m_control);
+                link.Dispose();
+                printingSystem.Dispose();
             }
             else
             {

@@ -25,7 +25,7 @@ namespace DevExpress.XtraGrid
 
 namespace DevExpress.XtraPrinting
 {
-    public class PrintingSystem
+    public class PrintingSystem : Component
     {
     }
 }
@@ -33,7 +33,7 @@ namespace DevExpress.XtraPrinting
 namespace DevExpress.XtraPrintingLinks
 {
     /// <summary>Prints a grid's rows, one text line a row, as many pages as they fill.</summary>
-    public class PrintableComponentLink
+    public class PrintableComponentLink : Component
     {
         PreviewDocument document;
 
