@@ -153,7 +153,7 @@ namespace Quest.LogReader.SqlServer.Wrapper
         #region "Class Private Members"
 
         private MainContainerControlPlugin  m_control;
-        private string                      currrentDb = string.Empty;
+        private string                      currentDb = string.Empty;
 
         private string                      m_key = string.Empty;
         private static ListDictionary       m_docs = new ListDictionary();
