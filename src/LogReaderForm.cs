@@ -69,7 +69,7 @@ namespace Quest.LogReader.SqlServer.Wrapper
             if (doc == null)
             {
                 doc = new LogReaderForm();
-                Plugin.MainForm.AddDocument((DocumentForm)doc);
+                Plugin.MainForm.AddDocument(doc);
                 // Remember this document so later calls bring it back instead of opening a second
                 // one.
                 m_controlGUID  = doc.Guid;
@@ -108,7 +108,7 @@ namespace Quest.LogReader.SqlServer.Wrapper
                 doc.ReadLogFile();
             }
 
-            return ((DocumentForm)doc);
+            return (doc);
         }
 
         #endregion
