@@ -411,7 +411,7 @@ namespace Quest.LogReader.SqlServer.Wrapper
                 button.ButtonStyle = BarButtonStyle.DropDown;
                 button.PaintStyle = BarItemPaintStyle.CaptionGlyph;
 
-                //DropDownControl neccessary for makeing active popups work.  Can have
+                //DropDownControl necessary for making active popups work.  Can have
                 //more than one, but we will use only one with no modifications.
                 PopupMenu popup = button.DropDownControl ?? new PopupMenu(button.Manager);
                 button.DropDownControl = popup;
