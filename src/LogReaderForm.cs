@@ -542,7 +542,7 @@ namespace Quest.LogReader.SqlServer.Wrapper
         /// </summary>
         private void control_ShowGeneratedSql(object sender, Quest.LogReader.SqlServer.UI.Wizards.UndoRedoWizard.ShowGeneratedSqlEventArgs e)
         {
-            Quest.Toad.Db.IConnection connection = Quest.Toad.Plugin.Plugin.CurrentConnection;
+            IConnection connection = Plugin.CurrentConnection;
 
             IConnectMediator connect = Plugin.CreateConnectionMediator("SqlServer");
             connect.SavePassword = true;
@@ -613,7 +613,7 @@ namespace Quest.LogReader.SqlServer.Wrapper
             // If no connection could be found or opened, the script is not shown.
             if(connection != null)
             {
-                Quest.Toad.Plugin.Plugin.OpenScriptInEditor(e.Script, connection);            
+                Plugin.OpenScriptInEditor(e.Script, connection);            
             }			
         }
     }
